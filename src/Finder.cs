@@ -76,7 +76,7 @@ namespace Norvanor.Discovery
             for (int i = 0; i < adapters.Count; i++)
             {
                 var searchAdapter = adapters[i];
-                allTasks[i] = new Task(() => { SearchNetwork(searchAdapter); });
+                allTasks[i] = new Task(() => { var found = SearchNetwork(searchAdapter).Result; lock (returnDevices) { returnDevices.AddRange(found); } });
             }
 
             Parallel.ForEach(allTasks, t =>
@@ -117,9 +117,10 @@ namespace Norvanor.Discovery
                         {
                             try
                             {
+                                Array.Clear(data, 0, data.Length);
                                 sendingClient.Receive(data);
 
-                                GenericUDPMessage foundDevice = new GenericUDPMessage(receiveEndpoint.Address.ToString(), data);
+                                GenericUDPMessage foundDevice = new GenericUDPMessage(receiveEndpoint.Address.ToString(), trimBytes(data));
                                 if (foundDevice.MessageType == MessageType.DiscoveryResponse && !string.IsNullOrEmpty(foundDevice.Hostname))
                                 {
                                     _devices.Add(foundDevice);

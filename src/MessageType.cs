@@ -1,0 +1,9 @@
+namespace Norvanor.Discovery
+{
+    public enum MessageType
+    {
+        InvalidMessage,
+        DiscoveryRequest,
+        DiscoveryResponse
+    }
+}
