@@ -94,7 +94,7 @@ namespace Norvanor.Discovery
             List<GenericUDPMessage> foundDevices = new List<GenericUDPMessage>();
             UdpClient udpClient = new UdpClient();
 
-            GenericUDPMessage message = new GenericUDPMessage("0.0.0.0", MessageType.DiscoveryRequest, Dns.GetHostName(), System.Windows.Forms.Application.ProductVersion, MessageConstants.DiscoveryRequestMessage);
+            GenericUDPMessage message = new GenericUDPMessage(MessageConstants.IpAddressBlank, MessageType.DiscoveryRequest, Dns.GetHostName(), System.Windows.Forms.Application.ProductVersion, MessageConstants.DiscoveryRequestMessage);
             var messageBytes = message.MessageBytes;
             IPEndPoint endpoint = new IPEndPoint(IPAddress.Broadcast, MessageConstants.UDPListenPort);
             IPEndPoint receiveEndpoint = new IPEndPoint(IPAddress.Any, 0);
@@ -180,7 +180,7 @@ namespace Norvanor.Discovery
             var dispatcher = System.Windows.Application.Current.Dispatcher;
 
             List<GenericUDPMessage> searchingDevices = new List<GenericUDPMessage>();
-            GenericUDPMessage message = new GenericUDPMessage("0.0.0.0", MessageType.DiscoveryRequest, Dns.GetHostName(), System.Windows.Forms.Application.ProductVersion, MessageConstants.DiscoveryRequestMessage);
+            GenericUDPMessage message = new GenericUDPMessage(MessageConstants.IpAddressBlank, MessageType.DiscoveryRequest, Dns.GetHostName(), System.Windows.Forms.Application.ProductVersion, MessageConstants.DiscoveryRequestMessage);
             var messageBytes = message.MessageBytes;
             IPEndPoint endpoint = new IPEndPoint(IPAddress.Broadcast, MessageConstants.UDPListenPort);
             IPEndPoint receiveEndpoint = new IPEndPoint(IPAddress.Any, 0);
@@ -249,7 +249,7 @@ namespace Norvanor.Discovery
                                                             GenericUDPMessage device = new GenericUDPMessage(receiveEndpoint.Address.ToString(), temp);
 
                                                             //Handle eth or wlan from kiosks
-                                                            if (device.IpAddress.Contains("eth0:.0.0.0") || device.IpAddress.Contains("wlan0:.0.0.0") || device.IpAddress.Contains("0.0.0.0"))
+                                                            if (device.IpAddress.Contains("eth0:.0.0.0") || device.IpAddress.Contains("wlan0:.0.0.0") || device.IpAddress.Contains(MessageConstants.IpAddressBlank))
                                                             {
                                                                 // do nothing
                                                             }

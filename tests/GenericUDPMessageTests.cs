@@ -9,7 +9,7 @@ namespace Norvanor.Discovery
         {
             GenericUDPMessage sent = new GenericUDPMessage("10.0.0.5", MessageType.DiscoveryResponse, "kiosk:eth0", "2.1.0", MessageConstants.DiscoveryReplyMessage);
 
-            GenericUDPMessage read = new GenericUDPMessage("0.0.0.0", sent.MessageBytes);
+            GenericUDPMessage read = new GenericUDPMessage(MessageConstants.IpAddressBlank, sent.MessageBytes);
 
             Assert.Equal(MessageType.DiscoveryResponse, read.MessageType);
             Assert.Equal("kiosk:eth0", read.Hostname);
