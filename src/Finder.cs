@@ -241,7 +241,7 @@ namespace Norvanor.Discovery
                                                     try
                                                     {
                                                         Array.Clear(data, 0, bufferSize);
-                                                        int hh = sendingClient.Receive(data);
+                                                        sendingClient.Receive(data);
                                                         lock (lockObj)
                                                         {
                                                             byte[] temp = trimBytes(data);
