@@ -28,16 +28,16 @@ namespace Norvanor.Discovery
                     if (adapter.OperationalStatus.ToString().ToUpper() == "UP")
                     {
                         IPInterfaceProperties interfaceProperties = adapter.GetIPProperties();
-                        foreach (var iface in interfaceProperties.UnicastAddresses)
+                        foreach (var ipinfo in interfaceProperties.UnicastAddresses)
                         {
-                            if (iface.Address.AddressFamily == AddressFamily.InterNetwork)
+                            if (ipinfo.Address.AddressFamily == AddressFamily.InterNetwork)
                             {
                                 returnAdapters.Add(new NetworkAdapter()
                                 {
                                     AdapterName = adapter.Name,
                                     Status = adapter.OperationalStatus.ToString().ToUpper() == "UP" ? "Enabled" : "Disabled",
-                                    IPAddress = iface.Address.ToString(),
-                                    SubnetMask = iface.IPv4Mask.ToString()
+                                    IPAddress = ipinfo.Address.ToString(),
+                                    SubnetMask = ipinfo.IPv4Mask.ToString()
                                 });
                             }
                         }
