@@ -66,7 +66,7 @@ namespace Norvanor.Discovery
             }
             catch (Exception udperror)
             {
-                Console.WriteLine("UDP Error:" + udperror.Message.ToString());
+                Console.WriteLine("UDP Error:" + udperror.Message);
                 return false;
             }
             finally
@@ -87,7 +87,7 @@ namespace Norvanor.Discovery
             }
             catch (Exception udperror)
             {
-                Console.WriteLine("UDP Error:" + udperror.Message.ToString());
+                Console.WriteLine("UDP Error:" + udperror.Message);
                 return false;
             }
             finally
